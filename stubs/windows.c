@@ -99,7 +99,7 @@ uint32_t mixerClose(void *hmx)
 
 static uint32_t Caps(int i, CAPS *caps, uint32_t size)
 {
-	if (i < 0 || size < sizeof(CAPS))
+	if (i < 0)
 		return MMSYSERR_BADDEVICEID;
 	memset(caps, 0, sizeof(CAPS));
 	memcpy(caps->szPname, devices[i].name, sizeof(caps->szPname));
@@ -198,8 +198,6 @@ static const void *collectionVtbl[] = { QueryInterface, AddRef, Release, GetCoun
 
 static int EnumAudioEndpoints(Object *self, int flow, uint32_t mask, Object **out)
 {
-	if (flow < 0 || flow > 2)
-		return E_INVALIDARG;
 	Object *collection = New(collectionVtbl, &IID_IMMDeviceCollection);
 	for (int i = 0; i < deviceCount; i++)
 		if ((flow == 2 || flow == devices[i].capture) && (devices[i].state & mask))
