@@ -125,5 +125,7 @@ public unsafe class MixerTests : IAudioDeviceEventInterface {
 		Assert.True(mics.ContainsKey("XP Microphone"));
 		Assert.False(mics.ContainsKey("XP Speakers"));
 		Assert.False(new MixerXP().Open(1000));
+		lines["XP Speakers"].Close();
+		Assert.Equal(IntPtr.Zero, lines["XP Speakers"].m_hMixer);
 	}
 }
