@@ -98,12 +98,12 @@ public unsafe class MixerTests : IAudioDeviceEventInterface {
 		StubPlugDevice("Map Speakers", false);
 		StubPlugDevice("Map Microphone", true);
 		VolumeMixerWin7 mixer = new VolumeMixerWin7(this);
-		Dictionary<string, _DeviceType> map = (Dictionary<string, _DeviceType>)mixer.m_pDeviceEnumCallback;
+		Dictionary<string, _DeviceType> map = (Dictionary<string, _DeviceType>)mixer.m_deviceEntries;
 		Assert.Equal(_DeviceType.Playback, map["Map Speakers"]);
 		Assert.Equal(_DeviceType.Capture, map["Map Microphone"]);
 		StubSetDeviceState("Map Microphone", 2);
 		mixer.Reset();
-		map = (Dictionary<string, _DeviceType>)mixer.m_pDeviceEnumCallback;
+		map = (Dictionary<string, _DeviceType>)mixer.m_deviceEntries;
 		Assert.True(map.ContainsKey("Map Speakers"));
 		Assert.False(map.ContainsKey("Map Microphone"));
 	}
