@@ -64,10 +64,10 @@ public unsafe class MixerTests : IAudioDeviceEventInterface {
 		VolumeMixerWin7 mixer = new VolumeMixerWin7(this);
 		fixed (char* id = "Window")
 		{
-			mixer.m_nLastDefaultDevicesChangedEvent = (int)NativeMethods.GetTickCount() - 2000;
+			mixer.m_nLastAudioDeviceEvent = (int)NativeMethods.GetTickCount() - 2000;
 			mixer.OnAudioDeviceEvent(id, _AudioEventType.DeviceActive);
 			Assert.Empty(m_events);
-			mixer.m_nLastDefaultDevicesChangedEvent = (int)NativeMethods.GetTickCount() - 3001;
+			mixer.m_nLastAudioDeviceEvent = (int)NativeMethods.GetTickCount() - 3001;
 			mixer.OnAudioDeviceEvent(id, _AudioEventType.DeviceActive);
 			Assert.Equal(new[] { "DeviceActive Window" }, m_events);
 		}
@@ -82,10 +82,10 @@ public unsafe class MixerTests : IAudioDeviceEventInterface {
 		{
 			foreach (uint state in new uint[] { 1, 2, 4, 8, 3, 16 })
 			{
-				mixer.m_nLastDefaultDevicesChangedEvent = 0;
+				mixer.m_nLastAudioDeviceEvent = 0;
 				Assert.Equal(0, client.OnDeviceStateChanged(id, state));
 			}
-			mixer.m_nLastDefaultDevicesChangedEvent = 0;
+			mixer.m_nLastAudioDeviceEvent = 0;
 			client.OnDefaultDeviceChanged(EDataFlow.eRender, ERole.eConsole, id);
 		}
 		Assert.Equal(new[] { "DeviceActive Client", "DeviceInactive Client", "DeviceInactive Client",
